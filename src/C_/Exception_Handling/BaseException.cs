@@ -45,6 +45,7 @@ namespace Lorrinor.Framework.ExceptionHandling
                 Source = source.ToString();
             }
             this.code = code;
+            this.category = category;
         
             if (log)
             {

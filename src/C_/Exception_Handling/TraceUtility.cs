@@ -16,7 +16,7 @@ namespace Lorrinor.Framework.ExceptionHandling
         {
             if (Trace.Listeners[TraceConstants.TEXT_WRITER_TRACE_LISTENER_KEY] == null)
             {
-                Trace.Listeners.Add(new PreambleTextWriterTraceListener(TraceConstants.TRACE_LOG_FILE));
+                Trace.Listeners.Add(new PreambleTextWriterTraceListener(TraceConstants.TRACE_LOG_FILE, TraceConstants.TEXT_WRITER_TRACE_LISTENER_KEY));
             }
         }
 
@@ -68,7 +68,7 @@ namespace Lorrinor.Framework.ExceptionHandling
         public static string EVENT_LOG_TRACE_LISTENER_KEY = "EventLogListener";
         public static string EVENT_LOG_SOURCE = "Event_Log_Source";
         public static string TEXT_WRITER_TRACE_LISTENER_KEY = "TextWriterListener";
-        public static string TRACE_LOG_FILE = "";
+        public static string TRACE_LOG_FILE = "trace.log";
     }
 
     public class PreambleTextWriterTraceListener : TextWriterTraceListener
