@@ -96,8 +96,7 @@ namespace Lorrinor.Framework.ExceptionHandling
         {
 
             StringBuilder logText = new StringBuilder();
-            String innerExceptionStack = null;
-            innerExceptionStack = BuildErrorStack(innerException);
+            String innerExceptionStack = BuildErrorStack(innerException);
 
             Trace.AutoFlush = true;
 

@@ -28,7 +28,7 @@ namespace Lorrinor.Framework.ExceptionHandling
 			NetworkStream netstream = null;
 			try
 			{
-				client = new System.Net.Sockets.TcpClient();
+				client = new TcpClient();
 				Byte[] recvBytes = new Byte[100];
 				client.Connect(host , port);
 
